@@ -220,7 +220,7 @@ namespace Genesis.Validator.App
                 }
 
                 var filePath = Path.Combine(SourcePathTextBox.Text.Trim(), selectedAsset);
-                const BuildingAccessMode accessMode = BuildingAccessMode.Preview;
+                const BuildingAccessMode accessMode = BuildingAccessMode.NonEnterable;
 
                 var request = new BuildingAssetIntakeRequest(
                     filePath,
