@@ -44,6 +44,84 @@ public static partial class BuildingCandidateSboxPreparer
         return PrepareSelected(assetsPath, manifestPath, candidateId, null);
     }
 
+    public static BuildingCandidateSboxPreparationResult PrepareSelected(string assetsPath, string manifestPath, string candidateId, string? expectedSourceSha256)
+    {
+        var issues = new List<BuildingAssetInspectionIssue>();
+        string manifestResource;
+        try
+        {
+            assetsPath = Path.GetFullPath(assetsPath);
+            manifestPath = Path.GetFullPath(manifestPath);
+            manifestResource = Path.GetRelativePath(assetsPath, manifestPath).Replace(Path.DirectorySeparatorChar, '/');
+        }
+        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_PATH_INVALID", exception.Message); }
+        // The same containment and shape rules as the active pointer apply, so a manifest chosen
+        // explicitly cannot reach outside gv/candidates either.
+        if (!TryResolveManagedPath(assetsPath, manifestResource, out _) || !manifestResource.StartsWith("gv/candidates/", StringComparison.Ordinal) || !manifestResource.EndsWith("/candidate.json", StringComparison.Ordinal)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_PATH_INVALID", "The selected candidate manifest must remain under gv/candidates."); }
+        if (!CandidateIdPattern().IsMatch(candidateId)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_CANDIDATE_ID_INVALID", "The selected candidate ID is invalid."); }
+        if (!File.Exists(manifestPath)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_MISSING", "The selected candidate manifest does not exist."); }
+        // Every path below is an Assets-relative resource inside the candidate folder, e.g.
+        // "gv/candidates/modern-loft/inspection.vmdl".
+        var candidateDirectory = manifestResource[..^"/candidate.json".Length];
+        var sourceResource = candidateDirectory + "/source.fbx";
+        var modelResource = candidateDirectory + "/inspection.vmdl";
+        var materialResource = candidateDirectory + "/inspection.vmat";
+        var orientationResource = candidateDirectory + "/orientation.json";
+        if (!TryResolveManagedPath(assetsPath, sourceResource, out var sourcePath) || !TryResolveManagedPath(assetsPath, modelResource, out var modelPath) || !TryResolveManagedPath(assetsPath, materialResource, out var materialPath) || !TryResolveManagedPath(assetsPath, orientationResource, out var orientationPath)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_PATH_INVALID", "The candidate resources must remain under the assets folder."); }
+        try
+        {
+            if (JsonNode.Parse(File.ReadAllText(manifestPath)) is not JsonObject manifest) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_INVALID", "The candidate manifest is not a JSON object."); }
+            // The manifest must describe this exact candidate and its staged source.fbx; the
+            // source.fbm texture folder used by the material plan belongs to that file name.
+            if (!TryReadString(manifest, "id", out var manifestId) || !string.Equals(manifestId, candidateId, StringComparison.Ordinal) || !TryReadString(manifest, "sourceFile", out var sourceFile) || sourceFile != "source.fbx" || !TryReadString(manifest, "sourceSha256", out var sourceSha256) || !Sha256Pattern().IsMatch(sourceSha256)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_INVALID", "The candidate manifest does not describe this candidate's staged source.fbx and its SHA-256."); }
+            if (expectedSourceSha256 is not null && !string.Equals(sourceSha256, expectedSourceSha256, StringComparison.Ordinal)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_SOURCE_MISMATCH", "The staged candidate is not the inspected FBX; inspect and stage it again."); }
+            if (!File.Exists(sourcePath) || !string.Equals(HashFile(sourcePath), sourceSha256, StringComparison.Ordinal)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_SOURCE_CHANGED", "The staged source.fbx is missing or no longer matches its recorded SHA-256."); }
+            var sourceBytes = File.ReadAllBytes(sourcePath);
+            IReadOnlyList<string> materialSlots;
+            try { materialSlots = DiscoverFbxMaterialSlots(sourceBytes); }
+            // Truncated or crafted node data surfaces as one of these from the binary reader.
+            catch (Exception exception) when (exception is InvalidDataException or EndOfStreamException or OverflowException or ArgumentException) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_FBX_INVALID", "The staged FBX could not be read: " + exception.Message); }
+            var referencedTextures = BuildingAssetSourceInspector.DiscoverReferencedTextureFiles(sourceBytes);
+            // Explicit channel names are optional; a value that is missing, empty or not a string
+            // leaves that channel to the file-name guess.
+            var channels = new Dictionary<string, string>(StringComparer.Ordinal);
+            if (manifest["materialChannels"] is JsonObject explicitChannels)
+            {
+                foreach (var channel in new[] { "DiffuseColor", "NormalMap", "Roughness", "Metalness" })
+                {
+                    if (TryReadString(explicitChannels, channel, out var file)) { channels[channel] = file; }
+                }
+            }
+            var plan = BuildMaterialPlan(candidateDirectory, referencedTextures, channels);
+            if (manifest["sboxPreparation"] is not JsonObject preparation) { preparation = new JsonObject(); manifest["sboxPreparation"] = preparation; }
+            // A yaw chosen earlier is kept; a value that is not a whole number of degrees is
+            // refused rather than silently reset.
+            var importRotationYawDegrees = 0;
+            if (preparation["importRotationYawDegrees"] is { } yawNode && !(yawNode is JsonValue yawValue && yawValue.TryGetValue(out importRotationYawDegrees))) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_MANIFEST_INVALID", "The recorded import rotation must be a whole number of degrees."); }
+            // Files at these paths that this class did not write are never replaced.
+            if ((File.Exists(modelPath) || File.Exists(materialPath)) && !IsManagedInspectionOutput(modelPath, materialPath)) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_OUTPUT_CONFLICT", "inspection.vmdl or inspection.vmat already exists and was not written by Genesis Validator; no files were overwritten."); }
+            // The material is written before the model that references it, and the manifest last,
+            // so the manifest never names a resource that is not yet on disk.
+            WriteTextAtomic(materialPath, plan.Text);
+            WriteTextAtomic(modelPath, InspectionModel(sourceResource, materialResource, materialSlots, importRotationYawDegrees));
+            if (!File.Exists(orientationPath)) { WriteJsonAtomic(orientationPath, new JsonObject { ["schemaVersion"] = 2, ["candidateId"] = candidateId, ["sourceSha256"] = sourceSha256, ["status"] = "Selecting" }); }
+            manifest["status"] = "Prepared";
+            manifest["modelResource"] = modelResource;
+            manifest["runtimeDependencies"] = new JsonArray(new[] { sourceResource, modelResource, materialResource }.Concat(plan.TextureResources).Select(resource => (JsonNode?)JsonValue.Create(resource)).ToArray());
+            preparation["status"] = "Prepared";
+            preparation["modelResource"] = modelResource;
+            preparation["materialResource"] = materialResource;
+            preparation["materialPolicy"] = plan.Policy;
+            preparation["materialSlots"] = new JsonArray(materialSlots.Select(slot => (JsonNode?)JsonValue.Create(slot)).ToArray());
+            preparation["importRotationYawDegrees"] = importRotationYawDegrees;
+            preparation["requiredNextStep"] = "ValidateInSbox";
+            WriteJsonAtomic(manifestPath, manifest);
+            issues.Add(Information("SBOX_PREP_MATERIAL_PLAN", plan.Message));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) { return Failed(candidateId, manifestPath, issues, "SBOX_PREP_WRITE_FAILED", "s&box preview preparation failed: " + exception.Message); }
+        return new BuildingCandidateSboxPreparationResult(true, candidateId, "Prepared", manifestPath, modelResource, issues.ToArray());
+    }
+
     private static CandidateMaterialPlan BuildMaterialPlan(string candidateResourceDirectory, IReadOnlyList<string> referencedTextures, IReadOnlyDictionary<string, string> channels)
     {
         // A channel named explicitly is used only when the FBX really references that file; with

@@ -2,6 +2,7 @@ using Genesis.BuildingContracts;
 using Genesis.Validator.Core.BuildingLibrary;
 using System.Windows;
 using System.IO;
+using System.IO.Compression;
 
 namespace Genesis.Validator.App;
 

@@ -300,7 +300,7 @@ public partial class MainWindow : Window
         }
 
         returnSessionId = null;
-        ResetLibraryWizardState(keepManageChoice: true, resetSourcePath: true);
+        ResetLibraryWizardState(clearPackagePath: true);
         ClearForm_Click(this, new RoutedEventArgs());
         inputSource = selectedPath;
         savedOutput = openedSavedOutput ? selectedPath : null;
@@ -495,7 +495,7 @@ public partial class MainWindow : Window
             if (openedSavedOutput)
             {
                 ClearForm_Click(this, new RoutedEventArgs());
-                ResetLibraryWizardState(keepManageChoice: true, resetSourcePath: true);
+                ResetLibraryWizardState(clearPackagePath: true);
                 inputSource = null;
                 openedSavedOutput = false;
                 InputSummaryText.Text = "Choose a building folder or ZIP.";

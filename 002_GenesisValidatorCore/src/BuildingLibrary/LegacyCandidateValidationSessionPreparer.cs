@@ -234,7 +234,7 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
 
     /// <summary>
     /// GetProperty throws KeyNotFoundException when the property is missing, and IsExpectedFailure
-    /// does not catch that exception.
+    /// turns that exception into the preparation failure result.
     /// </summary>
     private static string RequiredString(JsonElement element, string name) =>
         element.GetProperty(name).GetString()
@@ -242,7 +242,7 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
 
     /// <summary>
     /// GetInt32 throws InvalidOperationException when the value is not a number, and
-    /// IsExpectedFailure does not catch that exception either.
+    /// IsExpectedFailure turns that exception into the failure result as well.
     /// </summary>
     private static int RequiredInt32(JsonElement element, string name) =>
         element.GetProperty(name).GetInt32();
@@ -329,7 +329,8 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
 
     private static bool IsExpectedFailure(Exception exception) =>
         exception is ArgumentException or IOException or UnauthorizedAccessException or InvalidDataException
-            or JsonException or CryptographicException or NotSupportedException;
+            or JsonException or CryptographicException or NotSupportedException
+            or KeyNotFoundException or InvalidOperationException;
 
     private static BuildingLibraryResult<ValidationSession> Failure(string code, string message) =>
         BuildingLibraryResult<ValidationSession>.Failure(code, message);

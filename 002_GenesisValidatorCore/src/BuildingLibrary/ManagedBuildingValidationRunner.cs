@@ -33,6 +33,68 @@ public static partial class ManagedBuildingValidationRunner
         Func<Guid> newGuid) =>
         Run(store, buildingId, evidence: null, utcNow, newGuid);
 
+    /// <summary>
+    /// Checks the ValidationPending entry's immutable package copy and writes the report to a
+    /// private temporary file that the caller deletes. Only a run with Approved s&amp;box evidence
+    /// for the exact package gives an "approved" report; without evidence it is a preflight report.
+    /// </summary>
+    private static ManagedBuildingValidationRun Run(
+        BuildingLibraryStore store,
+        string buildingId,
+        ManagedBuildingSboxEvidence? evidence,
+        Func<DateTimeOffset> utcNow,
+        Func<Guid> newGuid)
+    {
+        ArgumentNullException.ThrowIfNull(store);
+        var pending = store.ReadPendingPackage(buildingId);
+        if (!pending.Succeeded || pending.Value is not { } copy)
+            return Failure(pending.Code, pending.Message);
+
+        var entry = copy.Entry;
+        try
+        {
+            RejectReparsePoints(copy.PackageRoot);
+            var package = BuildingPackageJson.Deserialize(DecodeUtf8(copy.ManifestBytes));
+            var contract = BuildingPackageValidator.Validate(package, EnumeratePayload(copy.PackageRoot, package));
+            if (!contract.IsValid)
+                return Failure("MANAGED_PACKAGE_CONTRACT_FAILED", JoinIssues(contract));
+
+            var measurements = package.Measurements;
+            var decision = BuildingValidationReport.Preflight;
+            if (evidence is not null)
+            {
+                if (evidence.BuildingId != entry.BuildingId || evidence.PackageVersion != entry.PackageVersion
+                    || !string.Equals(evidence.PackageSha256, entry.PackageSha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    return Failure("SBOX_EVIDENCE_MISMATCH", "The s&box evidence was recorded for a different package.");
+                }
+
+                if (evidence.Decision != "Approved")
+                    return Failure("SBOX_EVIDENCE_NOT_APPROVED", $"The building was {evidence.Decision} in s&box, not Approved.");
+                measurements = ScaleMeasurements(measurements, evidence.UniformScale);
+                decision = BuildingValidationReport.Approved;
+            }
+
+            var report = new BuildingValidationReport(1, newGuid().ToString("D"), entry.BuildingId, entry.PackageVersion,
+                entry.PackageSha256, decision, utcNow(), ProductName, ProductVersion, measurements, contract.Checks,
+                BuildingValidationSummary.From(contract.Checks));
+            var json = BuildingValidationReportJson.Serialize(report);
+            var reportPath = Path.GetTempFileName();
+            File.WriteAllText(reportPath, json, new UTF8Encoding(false));
+            return new ManagedBuildingValidationRun(true,
+                evidence is null ? "MANAGED_PACKAGE_CHECKS_PASSED" : "MANAGED_VALIDATION_APPROVED",
+                evidence is null
+                    ? "The managed package passed its contract checks."
+                    : "The managed package passed its checks and its s&box calibration was applied.",
+                report, json, reportPath);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or InvalidDataException or JsonException or ArgumentException)
+        {
+            return Failure("MANAGED_VALIDATION_FAILED", exception.Message);
+        }
+    }
+
     private static BuildingPackagePayloadEntry[] EnumeratePayload(
         string packageRoot,
         BuildingPackage package)
