@@ -197,7 +197,7 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Equal(new[] { "prepare first", "launch first" }, events);
         Assert.False(second.IsCompleted);
         releaseFirstLaunch.SetResult();
-        await Task.WhenAll(first, second);
+        await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(new[] { "prepare first", "launch first", "prepare second", "launch second" }, events);
     }
@@ -207,17 +207,18 @@ public sealed class CoreRulesTests : IDisposable
     {
         var coordinator = new ValidationSessionLaunchCoordinator();
         var launches = 0;
-        Task<Result> Launch(ValidationSession session, CancellationToken _) { launches++; return Task.FromResult(Ok(session)); }
-
+        Task<Result> Run(Func<CancellationToken, Task<Result>> prepare) => coordinator.RunAsync(prepare, (session, _) =>
+            { launches++; return Task.FromResult(Ok(session)); }).WaitAsync(TimeSpan.FromSeconds(10));
         var failed = Result.Failure("PREPARE_FAILED", "not prepared");
         var noSession = new Result(true, "EMPTY", "no session", null);
 
-        Assert.Same(failed, await coordinator.RunAsync(_ => Task.FromResult(failed), Launch));
-        Assert.Same(noSession, await coordinator.RunAsync(_ => Task.FromResult(noSession), Launch));
-        await Assert.ThrowsAsync<IOException>(() => coordinator.RunAsync(_ => throw new IOException("disk"), Launch));
+        // Each call would time out if an earlier one had kept the gate.
+        Assert.Same(failed, await Run(_ => Task.FromResult(failed)));
+        Assert.Same(noSession, await Run(_ => Task.FromResult(noSession)));
+        await Assert.ThrowsAsync<IOException>(() => Run(_ => throw new IOException("disk")));
         Assert.Equal(0, launches);
 
-        Assert.True((await coordinator.RunAsync(_ => Task.FromResult(Ok(Session())), Launch)).Succeeded);
+        Assert.True((await Run(_ => Task.FromResult(Ok(Session())))).Succeeded);
         Assert.Equal(1, launches);
     }
 }
