@@ -249,29 +249,10 @@ public sealed class BuildingLibraryStore
     private static (BuildingPackage Package, string Sha256) ReadVerifiedPackage(string packageRoot)
     {
         packageRoot = Path.GetFullPath(packageRoot);
-        if (Directory.EnumerateFileSystemEntries(packageRoot, "*", SearchOption.AllDirectories).Prepend(packageRoot)
-            .Any(path => (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0))
-        {
-            throw new InvalidDataException("Building packages cannot contain links or reparse points.");
-        }
-
-        var manifestPath = Path.Combine(packageRoot, ManifestName);
-        var manifestBytes = File.ReadAllBytes(manifestPath);
-        // A leading byte order mark is skipped, as the validation runner does.
-        var package = BuildingPackageJson.Deserialize(Encoding.UTF8.GetString(
-            manifestBytes.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? manifestBytes[3..] : manifestBytes));
-        var payload = Directory.EnumerateFiles(packageRoot, "*", SearchOption.AllDirectories)
-            .Where(path => !string.Equals(path, manifestPath, StringComparison.OrdinalIgnoreCase))
-            .Select(path =>
-            {
-                var relative = Path.GetRelativePath(packageRoot, path).Replace('\\', '/');
-                var bytes = File.ReadAllBytes(path);
-                var metadata = package.Resources.Any(resource => resource.Path == relative
-                    && resource.Kind == BuildingPackageResourceKind.Metadata);
-                return new BuildingPackagePayloadEntry(relative, Convert.ToHexString(SHA256.HashData(bytes)), bytes.Length,
-                    metadata ? Encoding.UTF8.GetString(bytes) : null);
-            })
-            .ToArray();
+        ManagedBuildingValidationRunner.RejectReparsePoints(packageRoot);
+        var manifestBytes = File.ReadAllBytes(Path.Combine(packageRoot, ManifestName));
+        var package = BuildingPackageJson.Deserialize(ManagedBuildingValidationRunner.DecodeUtf8(manifestBytes));
+        var payload = ManagedBuildingValidationRunner.EnumeratePayload(packageRoot, package);
         var result = BuildingPackageValidator.Validate(package, payload);
         if (!result.IsValid)
         {

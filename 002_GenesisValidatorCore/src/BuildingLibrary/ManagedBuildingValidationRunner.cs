@@ -95,7 +95,7 @@ public static partial class ManagedBuildingValidationRunner
         }
     }
 
-    private static BuildingPackagePayloadEntry[] EnumeratePayload(
+    internal static BuildingPackagePayloadEntry[] EnumeratePayload(
         string packageRoot,
         BuildingPackage package)
     {
@@ -124,7 +124,7 @@ public static partial class ManagedBuildingValidationRunner
             .ToArray();
     }
 
-    private static void RejectReparsePoints(string packageRoot)
+    internal static void RejectReparsePoints(string packageRoot)
     {
         // The package root itself is checked as well as every entry beneath it, so a redirected
         // root is rejected too.
@@ -139,7 +139,7 @@ public static partial class ManagedBuildingValidationRunner
     private static string JoinIssues(BuildingContractValidationResult result) =>
         string.Join(" | ", result.Issues.Select(issue => issue.Code + ": " + issue.Message));
 
-    private static string DecodeUtf8(ReadOnlySpan<byte> bytes)
+    internal static string DecodeUtf8(ReadOnlySpan<byte> bytes)
     {
         // A leading UTF-8 byte order mark is dropped before decoding; invalid UTF-8 throws rather
         // than being replaced.

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Genesis.BuildingContracts;
 
@@ -27,8 +26,7 @@ public sealed class ManagedBuildingValidationSessionPreparer : IValidationSessio
 
         try
         {
-            var manifestBytes = copy.ManifestBytes.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? copy.ManifestBytes[3..] : copy.ManifestBytes;
-            var package = BuildingPackageJson.Deserialize(Encoding.UTF8.GetString(manifestBytes));
+            var package = BuildingPackageJson.Deserialize(ManagedBuildingValidationRunner.DecodeUtf8(copy.ManifestBytes));
             var profileId = request.ValidationProfileId;
             if (profileId is null)
             {
