@@ -782,7 +782,20 @@ namespace Genesis.Validator.App
                 return;
             }
 
-            SelectBuildingSource(dialog.FolderName, false);
+            try
+            {
+                SelectBuildingSource(dialog.FolderName, false);
+            }
+            catch (Exception exception) when (
+                exception is IOException
+                or UnauthorizedAccessException
+                or InvalidDataException)
+            {
+                ShowLibraryFailure(
+                    "Building folder could not be opened",
+                    "BUILDING_FOLDER_INVALID",
+                    exception.Message);
+            }
         }
 
         private void BrowseBuildingZip_Click(object sender, RoutedEventArgs e)

@@ -217,6 +217,8 @@ public partial class MainWindow
     {
         if (acceptedDraft is not { TargetKind: "legacy-candidate" } draft)
         {
+            // The wizard may have moved on; a managed draft is saved from its own building's row.
+            if (acceptedDraft is not null) wizardBuildingId = acceptedDraft.TargetId;
             await SaveManagedOutputAsync();
             return;
         }
@@ -346,6 +348,8 @@ public partial class MainWindow
             validationReturnTimer?.Stop();
             if (decision.Decision != "Approved")
             {
+                // A rejected managed building goes back to Draft, so its corrected package can be imported.
+                if (verified.Session.ManagedPackage is { } rejected) ReturnWizardValidationToDraft(rejected.BuildingId);
                 if (!receivingReturnWhileClosing)
                 {
                     ShowReturnedResult(false, $"The building was rejected in s&box at {decision.ReviewedAtUtc.ToLocalTime():g}. " +

@@ -33,7 +33,8 @@ public sealed class ManagedPackageFlowTests : IDisposable
         Assert.True(exported.Succeeded, exported.Message);
         Assert.Equal(Path.Combine(temp, "out", Id + "-1.2.0"), exported.Value);
         SavedBuildingOutput.Verify(exported.Value!);
-        Assert.True(File.Exists(Path.Combine(exported.Value!, "prefabs", "cottage.prefab")));
+        Assert.True(File.Exists(Path.Combine(exported.Value!, "package", "prefabs", "cottage.prefab")));
+        Assert.True(store.VerifyPackageInput(Path.Combine(exported.Value!, "package")).Succeeded);
         using var report = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(exported.Value!, "validation", "report.json")));
         Assert.Equal("approved", report.RootElement.GetProperty("decision").GetString());
         Assert.Equal(packageSha, report.RootElement.GetProperty("packageSha256").GetString());

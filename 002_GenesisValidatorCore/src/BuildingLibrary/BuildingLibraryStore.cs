@@ -161,8 +161,9 @@ public sealed class BuildingLibraryStore
         });
 
     /// <summary>
-    /// Writes <c>&lt;destination&gt;/&lt;id&gt;-&lt;version&gt;</c> with the package files and
-    /// <c>validation/report.json</c>, then records it as saved Validator output.
+    /// Writes <c>&lt;destination&gt;/&lt;id&gt;-&lt;version&gt;</c> with the package under <c>package/</c>
+    /// and <c>validation/report.json</c>, then records it as saved Validator output. The package
+    /// folder holds only its own files, so the saved output opened again passes its file checks.
     /// </summary>
     public BuildingLibraryResult<string> ExportValidated(
         string buildingId,
@@ -195,7 +196,7 @@ public sealed class BuildingLibraryStore
             return BuildingLibraryResult<string>.Failure("EXPORT_DESTINATION_EXISTS", $"'{target}' already exists.");
         try
         {
-            CopyTree(packageCopy, target);
+            CopyTree(packageCopy, Path.Combine(target, "package"));
             Directory.CreateDirectory(Path.Combine(target, "validation"));
             using (var stream = new FileStream(Path.Combine(target, "validation", "report.json"), FileMode.CreateNew))
                 stream.Write(reportBytes);
