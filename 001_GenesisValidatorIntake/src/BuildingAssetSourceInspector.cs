@@ -332,7 +332,7 @@ public static partial class BuildingAssetSourceInspector
         // ASCII FBX may begin with a BOM or whitespace. Only the first 64 bytes are checked for
         // the "; FBX" comment.
         var prefix = bytes[..Math.Min(bytes.Length, 64)];
-        var text = Encoding.ASCII.GetString(prefix).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
+        var text = Encoding.UTF8.GetString(prefix).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
         return text.StartsWith("; FBX", StringComparison.Ordinal);
     }
 

@@ -80,12 +80,12 @@ public static partial class BuildingCandidateStager
             return Failed(id, issues, destination, manifestPath);
         }
 
-        Directory.CreateDirectory(fullRoot);
         // The leading dot and random suffix keep concurrent or leftover staging folders from
         // colliding with each other or with a real candidate folder name.
         var temporaryDirectory = Path.Combine(fullRoot, "." + folderName + ".staging-" + Guid.NewGuid().ToString("N"));
         try
         {
+            Directory.CreateDirectory(fullRoot);
             Directory.CreateDirectory(temporaryDirectory);
             var stagedSource = Path.Combine(temporaryDirectory, "source.fbx");
             CopyAndVerify(inspection.SourceModelPath, stagedSource, inspection.SourceSha256);

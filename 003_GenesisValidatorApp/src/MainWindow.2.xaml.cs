@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                     {
                         completedSessions.Add(Convert.ToHexString(
                             SHA256.HashData(File.ReadAllBytes(sessionPath))));
-                        continue;
+                        if (!File.Exists(Path.Combine(entry.Folder, "validation", "report.json"))) continue;
                     }
                     var report = File.ReadAllBytes(Path.Combine(entry.Folder, "validation", "report.json"));
                     completedReports.Add(Convert.ToHexString(SHA256.HashData(report)));

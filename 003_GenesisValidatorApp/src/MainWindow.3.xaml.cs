@@ -294,7 +294,7 @@ namespace Genesis.Validator.App
                     var nameConflict = result.Issues.Any(
                         issue => issue.Code == "STAGE_DESTINATION_CONFLICT");
                     var message = nameConflict
-                        ? $"A different FBX is already staged as '{lastInspection.DisplayName}' ({lastInspection.LogicalId}). "
+                        ? $"A different FBX is already staged as '{request.Inspection.DisplayName}' ({request.Inspection.LogicalId}). "
                           + "Go back to File Checks, enter a different Building name, and click Check Files Again. The existing building has been kept."
                         : string.Join(
                             Environment.NewLine,

@@ -273,6 +273,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
+            RestoreValidationButton();
             ApplicationStatusText.Text = "Needs attention - " + exception.Message;
             LibraryOperationStatusText.Text = ApplicationStatusText.Text;
         }
@@ -451,7 +452,7 @@ public partial class MainWindow
         // is not overwritten here.
         if (!sboxLaunchInProgress)
         {
-            SboxLaunchStatusText.Text = "Working  -  " + message;
+            SboxLaunchStatusText.Text = (busy ? "Working  -  " : "") + message;
         }
         UpdateWorkflowBusy();
         LibraryProgressBar.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
