@@ -120,16 +120,16 @@ public static partial class BuildingAssetSourceInspector
 
                 // A reference counts as covered only when an adjacent file has the same name,
                 // compared case-insensitively. Path folders were already stripped.
-                var sidecarReferences = referencedTextureFiles
+                var unresolvedReferences = referencedTextureFiles
                     .Where(reference => !candidateTextures.Contains(reference, StringComparer.OrdinalIgnoreCase))
                     .ToArray();
-                if (sidecarReferences.Length > 0)
+                if (unresolvedReferences.Length > 0)
                 {
                     // Embedded PNGs are not linked to references by name, so any embedded payload
                     // at all turns an unresolved reference into information only.
                     issues.Add(embeddedTextures.Length > 0
-                        ? Information("INTAKE_TEXTURE_REFERENCE_NAMES_EMBEDDED", "Referenced texture filename(s) are not adjacent files but embedded PNG evidence exists: " + string.Join(", ", sidecarReferences) + ".")
-                        : Warning("INTAKE_TEXTURE_REFERENCES_UNRESOLVED", "Referenced texture filename(s) have no same-named adjacent file and no embedded PNG evidence: " + string.Join(", ", sidecarReferences) + "."));
+                        ? Information("INTAKE_TEXTURE_REFERENCE_NAMES_EMBEDDED", "Referenced texture filename(s) are not adjacent files but embedded PNG evidence exists: " + string.Join(", ", unresolvedReferences) + ".")
+                        : Warning("INTAKE_TEXTURE_REFERENCES_UNRESOLVED", "Referenced texture filename(s) have no same-named adjacent file and no embedded PNG evidence: " + string.Join(", ", unresolvedReferences) + "."));
                 }
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

@@ -284,8 +284,8 @@ public static partial class BuildingCandidateSboxPreparer
         if (terminator >= 0) { value = value[..terminator]; }
         // Names of the form "Material::Name" keep only the part after the last "::", so
         // "Material::Brick" becomes the slot "Brick".
-        var transmitterSeparator = value.LastIndexOf("::", StringComparison.Ordinal);
-        var slot = (transmitterSeparator >= 0 ? value[(transmitterSeparator + 2)..] : value).Trim();
+        var separatorIndex = value.LastIndexOf("::", StringComparison.Ordinal);
+        var slot = (separatorIndex >= 0 ? value[(separatorIndex + 2)..] : value).Trim();
         // Empty, overlong or control-character names are dropped because each slot is written
         // verbatim into the model file.
         if (slot.Length > 0 && slot.Length <= 256 && slot.All(character => !char.IsControl(character)))

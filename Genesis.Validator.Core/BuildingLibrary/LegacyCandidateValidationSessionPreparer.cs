@@ -112,12 +112,12 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
                 throw new InvalidDataException("Candidate ModelDoc must be in the selected candidate directory.");
             }
             var dependencies = candidate.GetProperty("runtimeDependencies");
-            var expectedDependencies = dependencies.EnumerateArray().Select(item => item.GetString()).ToArray();
+            var declaredDependencies = dependencies.EnumerateArray().Select(item => item.GetString()).ToArray();
             // The declared runtime dependencies must include the source, the ModelDoc and the
             // inspection material. Extra entries are allowed.
-            if (!expectedDependencies.Contains(sourceResourcePath, StringComparer.Ordinal)
-                || !expectedDependencies.Contains(modelResource, StringComparer.Ordinal)
-                || !expectedDependencies.Contains(inspectionResourcePath, StringComparer.Ordinal))
+            if (!declaredDependencies.Contains(sourceResourcePath, StringComparer.Ordinal)
+                || !declaredDependencies.Contains(modelResource, StringComparer.Ordinal)
+                || !declaredDependencies.Contains(inspectionResourcePath, StringComparer.Ordinal))
             {
                 throw new InvalidDataException("Candidate runtime dependencies do not bind its source, ModelDoc, and material.");
             }
@@ -125,7 +125,7 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
             // as-is. The other files are resolved through ResolveContainedPath.
             var candidateFile = Identity(candidateResourcePath, manifestPath);
             var sourceFileIdentity = Identity(sourceResourcePath, ResolveContainedPath(assetsRoot, sourceResourcePath));
-            var resourceFile = Identity(modelResource, ResolveContainedPath(assetsRoot, modelResource));
+            var modelDocFile = Identity(modelResource, ResolveContainedPath(assetsRoot, modelResource));
             var inspectionMaterial = Identity(
                 inspectionResourcePath,
                 ResolveContainedPath(assetsRoot, inspectionResourcePath));
@@ -151,7 +151,7 @@ public sealed class LegacyCandidateValidationSessionPreparer : IValidationSessio
                     candidateId,
                     candidateFile,
                     sourceFileIdentity,
-                    resourceFile,
+                    modelDocFile,
                     inspectionMaterial,
                     orientationFile),
                 BuildingValidationProfiles.ExteriorV2,

@@ -24,7 +24,7 @@ public sealed record ValidationSessionPreparationRequest(
 
 /// <summary>
 /// Central finite router for trusted target-specific session preparers. It owns no FBX
-/// reading, no model/texture discovery, no generic target guessing, and never launches Unreal.
+/// reading, no model/texture discovery, no generic target guessing, and never launches s&amp;box.
 /// </summary>
 public sealed class ValidationSessionPreparation
 {

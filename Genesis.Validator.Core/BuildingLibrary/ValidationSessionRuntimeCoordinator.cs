@@ -99,16 +99,14 @@ public sealed class ValidationSessionRuntimeCoordinator
             // Known profile IDs map to a review behavior and a version. Two IDs share the
             // exterior-only behavior. Any other ID throws and becomes a
             // VALIDATION_RUNTIME_PLAN_INVALID failure.
-            var profile = verified.Session.ValidationProfileId switch
+            var (reviewBehavior, version) = verified.Session.ValidationProfileId switch
             {
-                "building.exterior.v2" => ("exterior-only", 1),
-                "building.exterior-only.v1" => ("exterior-only", 1),
-                "building.enterable.v1" => ("enterable", 1),
+                BuildingValidationProfiles.ExteriorV2 => ("exterior-only", 1),
+                BuildingValidationProfiles.ExteriorOnlyV1 => ("exterior-only", 1),
+                BuildingValidationProfiles.EnterableV1 => ("enterable", 1),
                 _ => throw new InvalidDataException(
                     $"Unknown validation profile '{verified.Session.ValidationProfileId}'."),
             };
-            string reviewBehavior = profile.Item1;
-            int version = profile.Item2;
             return BuildingLibraryResult<ValidationSessionRuntimePlan>.Success(new ValidationSessionRuntimePlan(
                     new ValidationRuntimeIdentity(verified.Session.SessionId, verified.SessionSha256),
                     verified.Session.TargetKind,

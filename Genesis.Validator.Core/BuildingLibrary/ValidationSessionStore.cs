@@ -118,8 +118,7 @@ public sealed class ValidationSessionStore
     {
         try
         {
-            string pointerRelativePath = CurrentPointerRelativePath;
-            string pointerPath = ResolveContainedPath(pointerRelativePath);
+            string pointerPath = ResolveContainedPath(CurrentPointerRelativePath);
             RejectLinksInPath(pointerPath, "current validation-session pointer path");
             if (!File.Exists(pointerPath))
             {
