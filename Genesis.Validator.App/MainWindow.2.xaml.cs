@@ -94,7 +94,7 @@ public partial class MainWindow : Window
             // resuming from a stale row.
             pendingBuildingRows.Clear();
             var pendingPackages = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var preparedPackages = new List<StudioBuildingLibrary.Entry>();
+            var pendingEntries = new List<StudioBuildingLibrary.Entry>();
             if (repositoryRoot is not null)
             {
                 var pending = AcceptedDrafts.List();
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                     // OpenListedBuildingAsync uses to tell pending rows from folders.
                     var path = Path.Combine(AcceptedDrafts.RootPath, draft.SessionId + ".json");
                     pendingBuildingRows[path] = draft;
-                    preparedPackages.Add(new StudioBuildingLibrary.Entry(
+                    pendingEntries.Add(new StudioBuildingLibrary.Entry(
                         draft.DisplayName + " — Accepted, not saved", path,
                         draft.CreatedAtUtc));
                     if (draft.TargetKind == "managed-package")
@@ -138,11 +138,11 @@ public partial class MainWindow : Window
             staged = staged
                 .Where(entry =>
                 {
-                    var preparedInput = buildingLibraryStore.VerifyPackageInput(entry.Folder);
-                    return !preparedInput.Succeeded ||
-                           preparedInput.Value is null ||
-                           (!completedPackages.Contains(preparedInput.Value) &&
-                            !pendingPackages.Contains(preparedInput.Value));
+                    var verified = buildingLibraryStore.VerifyPackageInput(entry.Folder);
+                    return !verified.Succeeded ||
+                           verified.Value is null ||
+                           (!completedPackages.Contains(verified.Value) &&
+                            !pendingPackages.Contains(verified.Value));
                 })
                 .ToArray();
 
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             // the same validation list. Normal staged assets follow them,
             // excluding packages already represented by a saved or pending
             // validation.
-            staged = preparedPackages.Concat(staged).ToArray();
+            staged = pendingEntries.Concat(staged).ToArray();
 
             StagedBuildingsList.ItemsSource = staged;
             ValidatedBuildingsList.ItemsSource = saved;

@@ -662,7 +662,7 @@ namespace Genesis.Validator.App
 
                 var request = new ValidationSessionPreparationRequest(
                     "legacy-candidate",
-                    "building.exterior.v2",
+                    BuildingValidationProfiles.ExteriorV2,
                     assetsPath,
                     Guid.NewGuid(),
                     DateTimeOffset.UtcNow,

@@ -50,11 +50,11 @@ public partial class MainWindow
             var sessionCandidateId = ReadString(candidateManifestPath, "id");
             // Session fields overwrite the waiting text only when evidence for this candidate id
             // is found.
-            if (sessionCandidateId is not null && TryReadSessionEvidence(assetsPath, "legacy-candidate", sessionCandidateId, out var session, out _))
+            if (sessionCandidateId is not null && TryReadSessionEvidence(assetsPath, "legacy-candidate", sessionCandidateId, out var evidence, out _))
             {
-                CalibrationStatusText.Text = session.UniformScale is { } scale ? $"Recorded scale · {scale:0.####}×" : "Waiting for explicit-session review.";
-                ReviewStatusText.Text = session.Decision;
-                ValidatorWorkflowStatusText.Text = session.Decision + " · session " + session.SessionId;
+                CalibrationStatusText.Text = evidence.UniformScale is { } scale ? $"Recorded scale · {scale:0.####}×" : "Waiting for explicit-session review.";
+                ReviewStatusText.Text = evidence.Decision;
+                ValidatorWorkflowStatusText.Text = evidence.Decision + " · session " + evidence.SessionId;
             }
             var status = ReadString(candidateManifestPath, "status");
             var preparation = ReadNestedString(candidateManifestPath, "sboxPreparation", "status");
@@ -283,13 +283,12 @@ public partial class MainWindow
                     // Active.
                     if (!rows.ContainsKey(id) || legacyState.Session is not null)
                     {
-                        var status = legacyState.Status;
                         rows[id] = new BuildingRegistryRow(
                             id,
                             candidate?["displayName"]?.GetValue<string>() ?? "Unnamed",
                             candidate?["styleId"]?.GetValue<string>() ?? "—",
                             candidate?["accessMode"]?.GetValue<string>() ?? "—",
-                            status);
+                            legacyState.Status);
                     }
                 }
             }

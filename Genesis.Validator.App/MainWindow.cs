@@ -210,9 +210,7 @@ public partial class MainWindow
                 return;
             }
 
-            ManagedBuildingSboxEvidence? sboxEvidence;
-            string evidenceIssue;
-            if (!TryReadManagedSessionEvidence(row, assetsPath, out sboxEvidence, out evidenceIssue))
+            if (!TryReadManagedSessionEvidence(row, assetsPath, out var sboxEvidence, out _))
             {
                 RestoreValidationButton();
                 ShowLibraryFailure("Visual validation is incomplete", "SBOX_VISUAL_APPROVAL_REQUIRED",
@@ -299,13 +297,13 @@ public partial class MainWindow
         // The Complete Validation button is enabled only when the row is ValidationPending and
         // Approved evidence matches it. The s&box button is offered only while that approval is
         // still missing.
-        var apiApproved = row?.Lifecycle == "ValidationPending"
+        var sboxApproved = row?.Lifecycle == "ValidationPending"
             && assetsPath != null
             && TryReadManagedSessionEvidence(row, assetsPath, out _, out _);
-        OpenSboxValidationButton.IsEnabled = !sboxLaunchInProgress && awaitingValidation && !apiApproved;
+        OpenSboxValidationButton.IsEnabled = !sboxLaunchInProgress && awaitingValidation && !sboxApproved;
         RunWizardValidationButton.Content = "Complete Validation";
-        RunWizardValidationButton.IsEnabled = apiApproved;
-        if (apiApproved)
+        RunWizardValidationButton.IsEnabled = sboxApproved;
+        if (sboxApproved)
         {
             LibraryOperationStatusText.Text =
                 "s&box visual approval received. Complete Validation is now available.";
@@ -389,20 +387,20 @@ public partial class MainWindow
             && accepted.TargetKind == targetKind
             && accepted.TargetId == targetId
                 ? AcceptedDrafts.ReadVerified(accepted)
-                : (new ValidationSessionStore(assetsPath)).ReadCurrentVerified();
+                : new ValidationSessionStore(assetsPath).ReadCurrentVerified();
         if (!verified.Succeeded || verified.Value is not { } verifiedSession)
         {
             issue = verified.Message;
             return false;
         }
 
-        var target = verifiedSession.Session;
+        var session = verifiedSession.Session;
         // An unknown target kind never matches.
-        var targetMatches = target.TargetKind == targetKind
+        var targetMatches = session.TargetKind == targetKind
             && targetKind switch
             {
-                "managed-package" => target.ManagedPackage?.BuildingId == targetId,
-                "legacy-candidate" => target.LegacyCandidate?.CandidateId == targetId,
+                "managed-package" => session.ManagedPackage?.BuildingId == targetId,
+                "legacy-candidate" => session.LegacyCandidate?.CandidateId == targetId,
                 _ => false
             };
         if (!targetMatches)
@@ -597,7 +595,7 @@ public partial class MainWindow
             + Path.DirectorySeparatorChar;
         try
         {
-            using var archive = System.IO.Compression.ZipFile.OpenRead(zipPath);
+            using var archive = ZipFile.OpenRead(zipPath);
             foreach (var entry in archive.Entries)
             {
                 // Each entry path is resolved to an absolute path and must stay under the

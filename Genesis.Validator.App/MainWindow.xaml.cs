@@ -77,11 +77,11 @@ public partial class MainWindow : Window
     private bool BudgetAllowsLaunch =>
         budgetMeasurement is not null && (!budgetNeedsReview || BudgetAcknowledgement.IsChecked == true);
 
-    private static string GeometrySummary(BuildingGeometryMeasurement result) =>
-        result.IsComplete
-            ? $"Source geometry: {result.Triangles:N0} triangles (polygon triangulation), " +
-                $"{result.Vertices:N0} control vertices across {result.Meshes:N0} mesh(es)."
-            : "Source geometry could not be fully measured: " + result.UnknownReason;
+    private static string GeometrySummary(BuildingGeometryMeasurement measurement) =>
+        measurement.IsComplete
+            ? $"Source geometry: {measurement.Triangles:N0} triangles (polygon triangulation), " +
+                $"{measurement.Vertices:N0} control vertices across {measurement.Meshes:N0} mesh(es)."
+            : "Source geometry could not be fully measured: " + measurement.UnknownReason;
 
     private void ResetBudgetReview()
     {
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
                 ? "Opening Framework Importer with this building selected…"
                 : "Open Framework Importer from Genesis Studio. This building is listed there, ready to import.";
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             ApplicationStatusText.Text = "Could not open Framework Importer: " + ex.Message;
         }
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         // Reset before verification so a folder whose validator-output.json fails to verify is
         // treated as a plain input, not as saved output.
         openedSavedOutput = false;
-        if (File.Exists(Path.Combine(selectedPath, "validator-output.json")))
+        if (File.Exists(Path.Combine(selectedPath, SavedBuildingOutput.ReceiptName)))
         {
             try
             {
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
     {
         StudioBuildingLibrary.Register(folder, true, null);
         savedOutput = Path.GetFullPath(folder);
-        DeleteSavedOutputButton.IsEnabled = File.Exists(Path.Combine(savedOutput, "validator-output.json"));
+        DeleteSavedOutputButton.IsEnabled = File.Exists(Path.Combine(savedOutput, SavedBuildingOutput.ReceiptName));
         ApplicationStatusText.Text = "Saved — " + savedOutput;
         SavedBuildingOutputPath.Text = savedOutput;
         SavedBuildingOutputPanel.Visibility = Visibility.Visible;
